@@ -49,7 +49,7 @@ class CUpdate
         }
         #endregion
         #region Get Software Vesion
-        if (devType == EDeviceType.pHotoFlex)
+        if (devType == EDeviceType.DEV_PHOTOFLEX)
         {
             strFileName = strPath + m_strProgFileNamepHotoFlex;
             if (!bHWNew) strFileName = strPath + m_strProgFileNamepHotoFlexP;
@@ -61,7 +61,7 @@ class CUpdate
                 return false;
             return true;
         }
-        if (devType == EDeviceType.pHotoFlexTuV)
+        if (devType == EDeviceType.DEV_PHOTOFLEX_TURB)
         {
             strFileName = strPath + m_strProgFileNamepHotoFlex;
             if (!bHWNew) strFileName = strPath + m_strProgFileNamepHotoFlexT;
@@ -75,7 +75,7 @@ class CUpdate
         }
         // Both 430 types read the same files as the branch above. These choices must stay in step
         // with PerformSoftwareUpdate, which writes those files.
-        if (devType == EDeviceType.Turb430IR)
+        if (devType == EDeviceType.DEV_TURB_430_IR)
         {
             strFileName = strPath + m_strProgFileNamepHotoFlex;
             if (!bHWNew) strFileName = strPath + m_strProgFileNamepHotoFlexT;
@@ -83,7 +83,7 @@ class CUpdate
                 return false;
             return true;
         }
-        if (devType == EDeviceType.Turb430T)
+        if (devType == EDeviceType.DEV_TURB_430_T)
         {
             strFileName = strPath + m_strProgFileNamepHotoFlex;
             if (!bHWNew) strFileName = strPath + m_strProgFileNamepHotoFlexT;
@@ -91,14 +91,14 @@ class CUpdate
                 return false;
             return true;
         }
-        if ((devType == EDeviceType.Turb750) || (devType == EDeviceType.Turb750SC))
+        if ((devType == EDeviceType.DEV_TURB_750_IR) || (devType == EDeviceType.DEV_TURB_750_T))
         {
             strFileName = strPath + m_strProgFileNameTurb750;
             if (!GetFileVersion(ref strVersionSoftware, strFileName, m_strVersionIdentifier)) // Software Version
                 return false;
             return true;
         }
-        if (devType == EDeviceType.PhotoLab)
+        if (devType == EDeviceType.DEV_PHOTOLAB)
         {
             strFileName = strPath + m_strProgFileNamePhotoLab;
             if (!GetFileVersion(ref strVersionSoftware, strFileName, m_strVersionIdentifier)) // Software Version
@@ -144,7 +144,7 @@ class CUpdate
     {
         string strPath = "";
         string strMfctr = "";
-        manType = EManufacturerType.No_Manufacturer;
+        manType = EManufacturerType.MAN_UNKNOWN;
         #region GetManufacturerFromPackage
         try
         {
@@ -152,11 +152,11 @@ class CUpdate
             CIni iniPackages = new CIni(strPath + "ProgDevice.ini");
             strMfctr = iniPackages.getValue("Common", "Manufacturer", true);
             if (strMfctr == "0")
-                manType = EManufacturerType.Manufacturer_WTW;
+                manType = EManufacturerType.MAN_QUALAREL;
             else if (strMfctr == "1")
-                manType = EManufacturerType.Manufacturer_Xylem;
+                manType = EManufacturerType.MAN_CHEMETRICS;
             else if (strMfctr == "2")
-                manType = EManufacturerType.Manufacturer_EKA;
+                manType = EManufacturerType.MAN_YSI;
         }
         catch (Exception ex)
         {
@@ -194,7 +194,7 @@ class CUpdate
         }
         #endregion
         // This type gets no loader and never has the manufacturer set.
-        if (devType == EDeviceType.PhotoLab)
+        if (devType == EDeviceType.DEV_PHOTOLAB)
         {
             if (bBootloader)
             {
@@ -235,7 +235,7 @@ class CUpdate
             {
                 if (!(bComplete))
                 {
-                    if ((devType == EDeviceType.Turb750) || (devType == EDeviceType.Turb750SC))
+                    if ((devType == EDeviceType.DEV_TURB_750_IR) || (devType == EDeviceType.DEV_TURB_750_T))
                     {
                         strFileNameEEPROM = m_strProgFileNameTurb750EEP;                    
                     }
@@ -258,7 +258,7 @@ class CUpdate
                     {
                         return false;
                     }
-                    if ((devType == EDeviceType.Turb750) || (devType == EDeviceType.Turb750SC))
+                    if ((devType == EDeviceType.DEV_TURB_750_IR) || (devType == EDeviceType.DEV_TURB_750_T))
                     {
                         strFileNameSoftware = m_strProgFileNameTurb750;
                     }
@@ -270,7 +270,7 @@ class CUpdate
                         if (!bIsM16C65)
                         {
                             strFileNameSoftware = m_strProgFileNamepHotoFlexT;
-                            if (devType == EDeviceType.pHotoFlex)
+                            if (devType == EDeviceType.DEV_PHOTOFLEX)
                                 strFileNameSoftware = m_strProgFileNamepHotoFlexP;
                         }
                     }
@@ -297,7 +297,7 @@ class CUpdate
             {
                 // This is the single-call path: the same steps as the two calls above, one after
                 // the other.
-                if ((devType == EDeviceType.Turb750) || (devType == EDeviceType.Turb750SC))
+                if ((devType == EDeviceType.DEV_TURB_750_IR) || (devType == EDeviceType.DEV_TURB_750_T))
                 {
                     strFileNameEEPROM = m_strProgFileNameTurb750EEP;
                 }
@@ -313,7 +313,7 @@ class CUpdate
                 {
                     return false;
                 }
-                if ((devType == EDeviceType.Turb750) || (devType == EDeviceType.Turb750SC))
+                if ((devType == EDeviceType.DEV_TURB_750_IR) || (devType == EDeviceType.DEV_TURB_750_T))
                 {
                     strFileNameSoftware = m_strProgFileNameTurb750;
                 }
@@ -323,7 +323,7 @@ class CUpdate
                     if (!bIsM16C65)
                     {
                         strFileNameSoftware = m_strProgFileNamepHotoFlexT;
-                        if (devType == EDeviceType.pHotoFlex)
+                        if (devType == EDeviceType.DEV_PHOTOFLEX)
                             strFileNameSoftware = m_strProgFileNamepHotoFlexP;
                     }
                 }

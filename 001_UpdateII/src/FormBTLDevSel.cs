@@ -47,7 +47,7 @@ namespace Update_II
             // Eight digits, enough for the upper serial bound.
             mtxtSerNo.Mask = "00000000";
 
-            EDeviceType devType = EDeviceType.DEV_TYPE_Unknown;
+            EDeviceType devType = EDeviceType.DEV_UNKNOWN;
 
             bool bInstPackage = GetDevTypeFromFile(ref devType);
             // A single-family package locks the family choice.
@@ -62,7 +62,7 @@ namespace Update_II
 
             // PhotoFlex is the default; only a PhotoLab-only package overrides it.
             radDevPHotoFlex.Checked = true;
-            if (devType == EDeviceType.DEV_TYPE_PHOTOLAB)
+            if (devType == EDeviceType.DEV_PHOTOLAB)
             {
                 radDevPhotoLab.Checked = true;
                 grpHardware.Enabled = false;
@@ -83,17 +83,17 @@ namespace Update_II
             bool bRet = Program.g_curUpdate.GetManufacturerFromPackage(ref manufacturerID);
             // Packages from this manufacturer relabel the PhotoFlex choice with their own model
             // names.
-            if (bRet && manufacturerID == EManufacturerType.MFT_QUALAREL)
+            if (bRet && manufacturerID == EManufacturerType.MAN_QUALAREL)
             {
                 radDevPHotoFlex.Text = "V-3000 / V-3000 Pro / V-3000 Turb";
             }
-            EDeviceType devType = EDeviceType.DEV_TYPE_Unknown;
+            EDeviceType devType = EDeviceType.DEV_UNKNOWN;
             bool bInstPackage = GetDevTypeFromFile(ref devType);
             // A PhotoLab-only package ends the dialog with OK and no user input, since PhotoLab
             // needs no serial number.
-            if (devType == EDeviceType.DEV_TYPE_PHOTOLAB)
+            if (devType == EDeviceType.DEV_PHOTOLAB)
             {
-                Program.g_curDevice.DevType = EDeviceType.DEV_TYPE_PHOTOLAB;
+                Program.g_curDevice.m_devType = EDeviceType.DEV_PHOTOLAB;
                 DialogResult = System.Windows.Forms.DialogResult.OK;
                 Close();
             }
@@ -115,12 +115,12 @@ namespace Update_II
             {
                 // DevType is set before the serial is checked, so an invalid serial leaves it as
                 // PhotoFlex while the dialog stays open.
-                Program.g_curDevice.DevType = EDeviceType.DEV_TYPE_PHOTOFLEX;
+                Program.g_curDevice.m_devType = EDeviceType.DEV_PHOTOFLEX;
                 bool bHWNew = true;
                 bool bRet = IsHWNew(ref bHWNew);
                 if (bRet == true)
                 {
-                    Program.g_curDevice.Identity.m_bHWNew = bHWNew;
+                    Program.g_curDevice.m_bIsM16C65 = bHWNew;
                     DialogResult = System.Windows.Forms.DialogResult.OK;
                     Close();
                 }
@@ -132,7 +132,7 @@ namespace Update_II
             }
             else if (radDevPhotoLab.Checked == true)
             {
-                Program.g_curDevice.DevType = EDeviceType.DEV_TYPE_PHOTOLAB;
+                Program.g_curDevice.m_devType = EDeviceType.DEV_PHOTOLAB;
                 DialogResult = System.Windows.Forms.DialogResult.OK;
                 Close();
             }
@@ -157,7 +157,7 @@ namespace Update_II
             bool bRetProgFile = false;
             int verNumber = 0;
 
-            devType = EDeviceType.DEV_TYPE_Unknown;
+            devType = EDeviceType.DEV_UNKNOWN;
 
             try
             {
@@ -170,19 +170,19 @@ namespace Update_II
                 return false;
             }
 
-            bRetProgFile = Program.g_curUpdate.GetProgFileVersion(ref verNumber, true, EDeviceType.DEV_TYPE_PHOTOFLEX);
-            bProgFileExists = Program.g_curUpdate.GetProgFileVersion(ref verNumber, true, EDeviceType.DEV_TYPE_PHOTOLAB);
+            bRetProgFile = Program.g_curUpdate.GetProgFileVersion(ref verNumber, true, EDeviceType.DEV_PHOTOFLEX);
+            bProgFileExists = Program.g_curUpdate.GetProgFileVersion(ref verNumber, true, EDeviceType.DEV_PHOTOLAB);
             // A package counts as single-family only when exactly one of the two program-file
             // lookups succeeds. If both or neither succeed, the type stays Unknown and the method
             // returns false.
             if (bRetProgFile == true && bProgFileExists == false)
             {
-                devType = EDeviceType.DEV_TYPE_PHOTOFLEX;
+                devType = EDeviceType.DEV_PHOTOFLEX;
                 bRet = true;
             }
             if (bProgFileExists == true && bRetProgFile == false)
             {
-                devType = EDeviceType.DEV_TYPE_PHOTOLAB;
+                devType = EDeviceType.DEV_PHOTOLAB;
                 bRet = true;
             }
 

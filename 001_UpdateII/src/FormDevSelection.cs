@@ -59,10 +59,10 @@ namespace Update_II
         /// </summary>
         private void FormDevSelection_Shown(System.Object sender, System.EventArgs e)
         {
-            ValvaNia.EManufacturerType man = ValvaNia.EManufacturerType.No_Manufacturer;
+            ValvaNia.EManufacturerType man = ValvaNia.EManufacturerType.MAN_UNKNOWN;
             if (Program.g_curUpdate.GetManufacturerFromPackage(ref man))
             {
-                if (man == ValvaNia.EManufacturerType.Manufacturer_Xylem)
+                if (man == ValvaNia.EManufacturerType.MAN_CHEMETRICS)
                 {
                     radPHotoFlex.Text = "V-3000 / V-3000 Pro";
                     radPHotoFlexTurb.Text = "V-3000 Turb";
@@ -82,15 +82,15 @@ namespace Update_II
         private void cmdOK_Click(System.Object sender, System.EventArgs e)
         {
             if (radPHotoFlex.Checked)
-                m_devType = EDeviceType.pHotoFlex;
+                m_devType = EDeviceType.DEV_PHOTOFLEX;
             else if (radPHotoFlexTurb.Checked)
-                m_devType = EDeviceType.pHotoFlexTuV;
+                m_devType = EDeviceType.DEV_PHOTOFLEX_TURB;
             else if (radTurb430IR.Checked)
-                m_devType = EDeviceType.Turb430IR;
+                m_devType = EDeviceType.DEV_TURB_430_IR;
             else if (radTurb430T.Checked)
-                m_devType = EDeviceType.Turb430T;
+                m_devType = EDeviceType.DEV_TURB_430_T;
             // The choice is written to the shared device object before the dialog closes.
-            Program.g_curDevice.DevType = m_devType;
+            Program.g_curDevice.m_devType = m_devType;
             DialogResult = DialogResult.OK;
             Close();
         }
@@ -102,11 +102,11 @@ namespace Update_II
             #region AdaptControls
             // Any other type, including types not shown in this dialog, preselects the Turb
             // button.
-            if (m_devType == EDeviceType.pHotoFlex)
+            if (m_devType == EDeviceType.DEV_PHOTOFLEX)
                 radPHotoFlex.Checked = true;
-            else if (m_devType == EDeviceType.Turb430IR)
+            else if (m_devType == EDeviceType.DEV_TURB_430_IR)
                 radTurb430IR.Checked = true;
-            else if (m_devType == EDeviceType.Turb430T)
+            else if (m_devType == EDeviceType.DEV_TURB_430_T)
                 radTurb430T.Checked = true;
             else
                 radPHotoFlexTurb.Checked = true;

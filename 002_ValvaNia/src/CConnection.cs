@@ -545,10 +545,10 @@ namespace ValvaNia
                 case EManufacturerType.MAN_QUALAREL:
                     strSend += "0";
                     break;
-                case EManufacturerType.MAN_LANLAREN:
+                case EManufacturerType.MAN_CHEMETRICS:
                     strSend += "1";
                     break;
-                case EManufacturerType.MAN_TALRAREL:
+                case EManufacturerType.MAN_YSI:
                     strSend += "2";
                     break;
                 default:
@@ -1305,11 +1305,11 @@ namespace ValvaNia
                             }
                             else if (arrManType[1] == "1")
                             {
-                                device.m_manType = EManufacturerType.MAN_LANLAREN;
+                                device.m_manType = EManufacturerType.MAN_CHEMETRICS;
                             }
                             else if (arrManType[1] == "2")
                             {
-                                device.m_manType = EManufacturerType.MAN_TALRAREL;
+                                device.m_manType = EManufacturerType.MAN_YSI;
                             }
                             else
                             {
