@@ -16,10 +16,10 @@ namespace QUALARELSimpleSerial
         public bool Init(int nPort, uint nBaudRate_Baud, uint nBaudTransport)
         {
             Close();
-            string strTarget = Environment.GetEnvironmentVariable("COM" + nPort);
-            if (string.IsNullOrEmpty(strTarget) || strTarget.LastIndexOf(':') < 1)
-                return false;
+            string strTarget = Environment.GetEnvironmentVariable("COM" + nPort) ?? "";
             int nSep = strTarget.LastIndexOf(':');
+            if (nSep < 1)
+                return false;
             try
             {
                 m_client = new TcpClient();
