@@ -59,6 +59,19 @@ public class ProgramTests : IDisposable
         Assert.Throws<IOException>(() => new CIni(strFile + ".missing"));
     }
 
+    [Fact]
+    public void IniEntriesAreFoundByTheirWholeNameAndValuesEndBeforeAComment()
+    {
+        string strFile = Path.Combine(Path.GetTempPath(), "UpdTest2.ini");
+        File.WriteAllText(strFile, "[Common]\nManufacturerOld=7\nManufacturer=1 ; from the package\nNote=a & <b>\n");
+        CIni ini = new CIni(strFile);
+        Assert.Equal("1", ini.getValue("Common", "Manufacturer", true));
+        Assert.True(ini.setValue("Common", "Manufacturer", "2", true));
+        Assert.Equal("7", ini.getValue("Common", "ManufacturerOld", true));
+        Assert.Equal("2", ini.getValue("Common", "Manufacturer", true));
+        Assert.Equal("a & <b>", ini.exportToXml().DocumentElement["Common"]["Note"].InnerText);
+    }
+
     [Theory]
     [InlineData(EDeviceType.DEV_PHOTOFLEX, true, "2.15", "1.07")]
     [InlineData(EDeviceType.DEV_PHOTOFLEX, false, "2.05", "1.04")]

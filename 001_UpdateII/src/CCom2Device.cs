@@ -6,8 +6,8 @@ using ValvaNia;
 namespace Update_II
 {
 	/// <summary>
-	/// Each method creates a new FormCom2Device, so every step gets its own modal progress dialog;
-	/// any exception is caught and turned into a false result.
+	/// Each method creates a new FormCom2Device, so every step gets its own modal progress dialog,
+	/// disposed when the step ends; any exception is caught and turned into a false result.
 	/// </summary>
 	internal class CCom2Device
 	{
@@ -17,7 +17,7 @@ namespace Update_II
 
 			try
 			{
-				FormCom2Device frmCom2Device = new FormCom2Device();
+				using FormCom2Device frmCom2Device = new FormCom2Device();
 				frmCom2Device.Doing = Program.g_resMan.GetString("strLoginSearchDevice") + "...";
 				// The async start runs before ShowDialog; when it reports false, no dialog is
 				// shown and the step fails.
@@ -36,7 +36,7 @@ namespace Update_II
 			}
 			catch (System.Exception ex)
 			{
-				string strEx = ex.Message;
+				strErrMsg = ex.Message;
 				return false;
 			}
 
@@ -52,7 +52,7 @@ namespace Update_II
 
 			try
 			{
-				FormCom2Device frmCom2Device = new FormCom2Device();
+				using FormCom2Device frmCom2Device = new FormCom2Device();
 				frmCom2Device.Doing = Program.g_resMan.GetString("strDeviceGetIdentity") + "...";
 				if (!frmCom2Device.AsyncDEVIdentify())
 				{
@@ -71,7 +71,7 @@ namespace Update_II
 			}
 			catch (System.Exception ex)
 			{
-				string strEx = ex.Message;
+				strErrMsg = ex.Message;
 				nErrCode = -3;
 				return false;
 			}
@@ -85,7 +85,7 @@ namespace Update_II
 
 			try
 			{
-				FormCom2Device frmCom2Device = new FormCom2Device();
+				using FormCom2Device frmCom2Device = new FormCom2Device();
 				frmCom2Device.Doing = Program.g_resMan.GetString("strUpdateProgramming") + "..." + Environment.NewLine + "(" + strProgFileName + ")";
 				// The path is joined by plain concatenation, so strProgDirPath must already end
 				// with a directory separator.
@@ -110,7 +110,7 @@ namespace Update_II
 		{
 			try
 			{
-				FormCom2Device frmCom2Device = new FormCom2Device();
+				using FormCom2Device frmCom2Device = new FormCom2Device();
 				frmCom2Device.Doing = Program.g_resMan.GetString("strUpdateWriting2EEPROM") + "...";
 				if (!frmCom2Device.AsyncDEVStartEEPWriter())
 					return false;
@@ -131,7 +131,7 @@ namespace Update_II
 		{
 			try
 			{
-				FormCom2Device frmCom2Device = new FormCom2Device();
+				using FormCom2Device frmCom2Device = new FormCom2Device();
 				frmCom2Device.Doing = Program.g_resMan.GetString("strUpdateDateTime") + "...";
 				if (!frmCom2Device.AsyncDEVSetDateTime(setDateTime))
 					return false;
@@ -152,7 +152,7 @@ namespace Update_II
 		{
 			try
 			{
-				FormCom2Device frmCom2Device = new FormCom2Device();
+				using FormCom2Device frmCom2Device = new FormCom2Device();
 				frmCom2Device.Doing = Program.g_resMan.GetString("strUpdateManufacturer") + "...";
 				if (!frmCom2Device.AsyncDEVSetManufacturer(manType))
 					return false;

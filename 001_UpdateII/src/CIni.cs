@@ -159,17 +159,17 @@ namespace Update_II
         /// </remarks>
         int SearchCaptionLine(string Caption, bool CaseSensitive)
         {
-            // The trimmed line must equal "[name]" exactly. A caption followed by a comment, such
-            // as "[config] ;x", is not found here, although regCaption accepts it.
+            // The line must be read by regCaption as "[name]", which may be followed by a comment,
+            // such as "[config] ;x".
             if (!CaseSensitive) 
                 Caption = Caption.ToLower();
             for (int l = 0; l < lines.Count; l++)
             {
-                string tmp = lines[l].Trim();
-                if (tmp == "") continue;
+                string tmp = CaptionOf(lines[l]);
+                if (tmp == null) continue;
                 if (!CaseSensitive)
                     tmp = tmp.ToLower();
-                if (tmp == "[" + Caption + "]")
+                if (tmp == Caption)
                     return l;
             } // of for l
             return -1;
@@ -207,13 +207,33 @@ namespace Update_II
                     return -1; // new caption
                 if (Regex.IsMatch(tmp, "^[ \\t]*[" + this.CommentCharacters + "]")) // comment
                     continue; // comment
-                // A line matches when it starts with the entry name. An '=' is not required right
-                // after the name.
-                if (tmp.StartsWith(Entry))
+                // A line matches when its name before the '=' (or the whole line, without '=') is
+                // the entry name.
+                if (IsEntry(tmp, Entry, CaseSensitive))
                     return l;
             } // of for l
             return -1;
         } // end of SearchEntryLine
+        #endregion
+        #region CaptionOf
+        /// <summary>
+        ///     Liefert den Namen des Captions in einer Zeile, oder null, wenn die Zeile kein Caption ist.
+        /// </summary>
+        string CaptionOf(string line)
+        {
+            Match m = regCaption.Match(line);
+            return m.Success ? m.Groups["caption"].Value.Trim() : null;
+        } // end of CaptionOf
+        #endregion
+        #region IsEntry
+        /// <summary>
+        ///     Prüft, ob eine Zeile (ohne führende Leerzeichen) den Entry mit genau diesem Namen enthält.
+        /// </summary>
+        bool IsEntry(string line, string Entry, bool CaseSensitive)
+        {
+            int sep = line.IndexOf("=");
+            return String.Compare(sep < 0 ? line : line.Substring(0, sep).Trim(), Entry, !CaseSensitive) == 0;
+        } // end of IsEntry
         #endregion
 
         //
@@ -265,11 +285,11 @@ namespace Update_II
         {
             int line = SearchEntryLine(Caption, Entry, CaseSensitive);
             if (line < 0) return "";
-            // The value starts after the first '='. A missing entry, an entry without '=' and an
-            // empty value all give "".
+            // The value starts after the first '=' and ends before a comment character. A missing
+            // entry, an entry without '=' and an empty value all give "".
             int sep = lines[line].IndexOf("=");
             if (sep < 0) return "";
-            return lines[line].Substring(sep + 1).Trim();
+            return lines[line].Substring(sep + 1).Split(this.CommentCharacters.ToCharArray())[0].Trim();
         } // end of getValue
         #endregion 
         #region setValue
@@ -328,9 +348,9 @@ namespace Update_II
                     // search for commented enties and remember first position
                     if (Regex.IsMatch(curLine, @"^[ \t]*[" + this.CommentCharacters + "]")) // commented line
                     {
-                        // Exactly one leading comment character is removed.
-                        string subLine = curLine.Substring(1).Trim();
-                        if (subLine.StartsWith(Entry))
+                        // Exactly one leading comment character is removed, and the line keeps its case.
+                        string subLine = lines[l].Trim().Substring(1).Trim();
+                        if (IsEntry(subLine, Entry, CaseSensitive))
                         {
                             int EntValue = subLine.IndexOf("=");
                             if ((EntValue > 0) && (Value == subLine.Substring(EntValue + 1).Trim()))
@@ -346,7 +366,7 @@ namespace Update_II
                     } // end if commented
                 } // end if entry
                     
-                if (curLine.StartsWith(Entry)) // existing entry
+                if (IsEntry(curLine, Entry, CaseSensitive)) // existing entry
                 {
                     // The whole line is replaced, including any trailing comment. The name is
                     // written as passed, which is lowered when CaseSensitive is false.
@@ -375,9 +395,9 @@ namespace Update_II
         /// <returns>SortedList mit den Entries im Caption (Enty => Value)</returns>
         public SortedList<string, string> getCaption(string Caption)
         {
-            // Caption is compared with the lowered file line, so it must be passed in lower case.
-            // A duplicate key makes SortedList.Add throw. Keys come back sorted, not in file
-            // order.
+            // Caption is compared with the lowered caption of the line, so it must be passed in lower
+            // case. Of two lines with the same key the first counts, as in getValue. Keys come back
+            // sorted, not in file order.
             SortedList<string, string> ret = new SortedList<string, string>();
             bool captionFound = false;
             for (int pos = 0; pos < lines.Count; pos++)
@@ -389,7 +409,7 @@ namespace Update_II
                 }
                 if (!captionFound)
                 {
-                    if (line.ToLower() == "[" + Caption + "]")
+                    if (CaptionOf(line)?.ToLower() == Caption)
                         captionFound = true;
                     continue;
                 }
@@ -403,11 +423,13 @@ namespace Update_II
                     if (sep < 0)
                     {
                         // A line without '=' uses the whole line as the key.
-                        ret.Add(line, ""); // kein Wert => ""
+                        if (!ret.ContainsKey(line))
+                            ret.Add(line, ""); // kein Wert => ""
                     }
                     else
                     {
-                        ret.Add(line.Substring(0, sep).Trim(), line.Substring(sep + 1).Trim());
+                        if (!ret.ContainsKey(line.Substring(0, sep).Trim()))
+                            ret.Add(line.Substring(0, sep).Trim(), line.Substring(sep + 1).Split(this.CommentCharacters.ToCharArray())[0].Trim());
                     }
                 }
             } // of for
@@ -463,9 +485,8 @@ namespace Update_II
                 else if (mEntry.Success)
                 {
                     XmlElement element = mydoc.CreateElement(mEntry.Groups["entry"].Value.Trim());
-                    // InnerXml parses the value as markup, so a value containing '<' or '&' can
-                    // throw an XmlException.
-                    element.InnerXml = mEntry.Groups["value"].Value.Trim();
+                    // The value is stored as text, so '<' and '&' are escaped.
+                    element.InnerText = mEntry.Groups["value"].Value.Trim();
                     // Entries that come before the first caption are attached to the root element.
                     if (Caption == null)
                         rootNode.AppendChild(element);

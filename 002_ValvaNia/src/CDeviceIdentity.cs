@@ -57,8 +57,8 @@ namespace ValvaNia
                 int iVersion = 0;
                 try {
                     char[] sep = { '.' };
-                    // Any text that is not exactly two dot-separated parts, such as "2" or
-                    // "2.1.3", leaves the result at 0.
+                    // Any text that is not exactly two dot-separated numbers, such as "2", "2.x" or
+                    // "2.1.3", gives 0.
                     string[] str = this.m_strSoftVersion.Split(sep);
                     if (str.GetLength(0) == 2) {
                         iVersion = Int32.Parse(str[0]);
@@ -68,6 +68,7 @@ namespace ValvaNia
                 }
                 catch (Exception ex) {
                     string strDummy = (ex.Message);
+                    iVersion = 0;
                 }
                 return iVersion;
             }
