@@ -21,7 +21,6 @@ namespace Update_II
         private ProgressBar prgProgress;
         private System.Windows.Forms.Timer tmrPoll;
         private CConnection m_connection = new CConnection();
-        private Thread m_thread;
         private volatile bool m_bDone;
         private volatile bool m_bResult;
         private volatile int m_nProgress_Pc;
@@ -129,11 +128,9 @@ namespace Update_II
 
         private bool Start(Func<bool> call)
         {
-            if (m_thread != null)
-                return false;
             try
             {
-                m_thread = new Thread(delegate ()
+                Thread thread = new Thread(delegate ()
                 {
                     try
                     {
@@ -145,8 +142,8 @@ namespace Update_II
                     }
                     m_bDone = true;
                 });
-                m_thread.IsBackground = true;
-                m_thread.Start();
+                thread.IsBackground = true;
+                thread.Start();
             }
             catch (Exception ex)
             {
