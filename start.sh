@@ -8,7 +8,7 @@ PORT=${PORT:-4001}
 mono stubs/DeviceStandIn/bin/Debug/net48/DeviceStandIn.exe "$PORT" "${1:-photoflex}" $2 &
 STANDIN=$!
 trap 'kill $STANDIN' EXIT
-APP=001_UpdateII/bin/Debug/net48
+APP=Update_II/bin/Debug/net48
 cp stubs/package/* "$APP/"
 export COM1=127.0.0.1:$PORT MONO_IOMAP=all
 if [ -z "$DISPLAY" ]; then
