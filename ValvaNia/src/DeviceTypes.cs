@@ -1,5 +1,3 @@
-using QUALARELLibDateTime;
-
 namespace ValvaNia
 {
 	/// <summary>
