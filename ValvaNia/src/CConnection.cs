@@ -19,9 +19,6 @@ namespace ValvaNia
         /// </summary>
         public bool DEVDetect(string strPortName, uint uiBaudrate_Baud)
         {
-            string strSend = M16ActiveEnd;
-            string strOnlineWriteEnable = bIdentifyOutputOnly;
-
             string strAnswerOutputOnly = "";
             bool bReturn = false;
 
@@ -37,7 +34,7 @@ namespace ValvaNia
 
             // A readable answer to the end command means the device was still active in a session.
             // The 2 s pause gives it time to drop out before the identify command is sent.
-            if (m_serCOM.SendAndReceive(ref strAnswerOutputOnly, strSend))
+            if (m_serCOM.SendAndReceive(ref strAnswerOutputOnly, M16ActiveEnd))
             {
                 if (m_prot.IsAnswerReadable(strAnswerOutputOnly))
                 {
@@ -45,7 +42,7 @@ namespace ValvaNia
                 }
             }
 
-            if (m_serCOM.SendAndReceive(ref strAnswerOutputOnly, strOnlineWriteEnable))
+            if (m_serCOM.SendAndReceive(ref strAnswerOutputOnly, cIdentifyOutputOnly))
             {
                 // Either OK or a prompt counts as a live device. The end command is then sent so
                 // the device leaves the session it just entered.
@@ -53,7 +50,7 @@ namespace ValvaNia
                 {
                     bReturn = true;
                     Thread.Sleep(1000);
-                    m_serCOM.SendAndReceive(ref strAnswerOutputOnly, strSend);
+                    m_serCOM.SendAndReceive(ref strAnswerOutputOnly, M16ActiveEnd);
                     Thread.Sleep(1000);
                 }
             }
@@ -85,7 +82,7 @@ namespace ValvaNia
 
             // On a failed send, the end command is still tried so the device is not left in the
             // session.
-            if (!m_serCOM.SendAndReceive(ref strAnswer, bIdentifyOutputOnly))
+            if (!m_serCOM.SendAndReceive(ref strAnswer, cIdentifyOutputOnly))
             {
                 m_serCOM.SendAndReceive(ref strAnswer, M16ActiveEnd);
                 m_serCOM.ClosePort();
@@ -257,7 +254,7 @@ namespace ValvaNia
             Thread.Sleep(250);
 
 
-            if (!m_serCOM.SendAndReceive(ref strAnswer, bIdentifyOutputOnly))
+            if (!m_serCOM.SendAndReceive(ref strAnswer, cIdentifyOutputOnly))
             {
                 m_serCOM.ClosePort();
                 Thread.Sleep(250);
@@ -271,7 +268,7 @@ namespace ValvaNia
             }
             Thread.Sleep(1000);
 
-            if (!m_serCOM.SendAndReceive(ref strAnswer, bStartInternalBTL))
+            if (!m_serCOM.SendAndReceive(ref strAnswer, cStartInternalBTL))
             {
                 m_serCOM.ClosePort();
                 Thread.Sleep(250);
@@ -376,7 +373,7 @@ namespace ValvaNia
             }
             Thread.Sleep(250);
 
-            if (!m_serCOM.SendAndReceive(ref strAnswer, cProgSN_PrgVers, (uint)240000))
+            if (!m_serCOM.SendAndReceive(ref strAnswer, cProgSN_PrgVers, 240000))
             {
                 m_serCOM.ClosePort();
                 Thread.Sleep(250);
@@ -386,7 +383,7 @@ namespace ValvaNia
             if (!IsEEPWritingOK(strAnswer))
             {
                 Thread.Sleep(250);
-                if (!m_serCOM.SendAndReceive(ref strAnswer, cProgSN_PrgVers, (uint)240000))
+                if (!m_serCOM.SendAndReceive(ref strAnswer, cProgSN_PrgVers, 240000))
                 {
                     m_serCOM.ClosePort();
                     Thread.Sleep(250);
@@ -423,7 +420,7 @@ namespace ValvaNia
             }
             Thread.Sleep(250);
 
-            if (!m_serCOM.SendAndReceive(ref strAnswer, bIdentifyOutputOnly))
+            if (!m_serCOM.SendAndReceive(ref strAnswer, cIdentifyOutputOnly))
             {
                 m_serCOM.ClosePort();
                 Thread.Sleep(250);
@@ -1354,8 +1351,8 @@ namespace ValvaNia
 
         //Commands
         private const string M16ActiveEnd = "A.1000";
-        private const string bIdentifyOutputOnly = "A.1001";
-        private const string bStartInternalBTL = "A.1200";
+        private const string cIdentifyOutputOnly = "A.1001";
+        private const string cStartInternalBTL = "A.1200";
         private const string cSetTime = "A.1600#";
         private const string cSN_SetDeviceMessage = "A.4102";
         private const string cSN_SetDeviceMessageOutputAddr = "I.302";

@@ -67,7 +67,7 @@ namespace ValvaNia
                     }
                 }
                 catch (Exception ex) {
-                    string strDummy = (ex.Message);
+                    string strDummy = ex.Message;
                     iVersion = 0;
                 }
                 return iVersion;

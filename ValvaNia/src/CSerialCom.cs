@@ -5,12 +5,12 @@ using QUALARELSimpleSerial;
 
 namespace ValvaNia
 {
+    /// <summary>
+    /// Wraps the serial helper. A single busy flag lets only one exchange run at a time; an
+    /// overlapping call gets false instead of waiting.
+    /// </summary>
     public class CSerialCom
     {
-        /// <summary>
-        /// Wraps the serial helper. A single busy flag lets only one exchange run at a time; an
-        /// overlapping call gets false instead of waiting.
-        /// </summary>
         private const uint BAUD_ON_TRANSPORT_LAYER = 38400;
         private const uint MAX_SERIAL_WAIT_ANSWER_TO_MS = 6000;
         private const int RECEIVE_BUFFER_SIZE = 1024;
@@ -97,7 +97,7 @@ namespace ValvaNia
         {
             List<byte> lbAnswer = new List<byte>();
             StringBuilder sb = new StringBuilder();
-            if (!SendAndReceive(lbAnswer, strSendMsg, (uint)MAX_SERIAL_WAIT_ANSWER_TO_MS))
+            if (!SendAndReceive(lbAnswer, strSendMsg, MAX_SERIAL_WAIT_ANSWER_TO_MS))
             {
                 return false;
             }
