@@ -48,7 +48,7 @@ class CUpdate
             return false;
         }
         #endregion
-        #region Get Software Vesion
+        #region Get Software Version
         if (devType == EDeviceType.DEV_PHOTOFLEX)
         {
             strFileName = strPath + m_strProgFileNamepHotoFlex;
@@ -137,7 +137,7 @@ class CUpdate
     
     /// <summary>
     /// "0", "1" and "2" in [Common] Manufacturer map to the three manufacturers. Any other value
-    /// keeps No_Manufacturer and still returns true. A missing ProgDevice.ini makes CIni throw, and
+    /// keeps MAN_UNKNOWN and still returns true. A missing ProgDevice.ini makes CIni throw, and
     /// the method returns false.
     /// </summary>
     public bool GetManufacturerFromPackage(ref EManufacturerType manType)
@@ -403,7 +403,7 @@ class CUpdate
         }
         catch (Exception ex)
         {
-            string strExceptio = ex.Message;
+            string strException = ex.Message;
             return false;
         }
         return true;

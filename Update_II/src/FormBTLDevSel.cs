@@ -79,7 +79,7 @@ namespace Update_II
 
         private void FormBTLDevSel_Shown(object sender, EventArgs e)
         {
-            EManufacturerType manufacturerID = new EManufacturerType();
+            EManufacturerType manufacturerID = EManufacturerType.MAN_UNKNOWN;
             bool bRet = Program.g_curUpdate.GetManufacturerFromPackage(ref manufacturerID);
             // Packages from this manufacturer relabel the PhotoFlex choice with their own model
             // names.
@@ -88,7 +88,7 @@ namespace Update_II
                 radDevPHotoFlex.Text = "V-3000 / V-3000 Pro / V-3000 Turb";
             }
             EDeviceType devType = EDeviceType.DEV_UNKNOWN;
-            bool bInstPackage = GetDevTypeFromFile(ref devType);
+            GetDevTypeFromFile(ref devType);
             // A PhotoLab-only package ends the dialog with OK and no user input, since PhotoLab
             // needs no serial number.
             if (devType == EDeviceType.DEV_PHOTOLAB)
@@ -153,8 +153,8 @@ namespace Update_II
         private bool GetDevTypeFromFile(ref EDeviceType devType)
         {
             bool bRet = false;
-            bool bProgFileExists = false;
-            bool bRetProgFile = false;
+            bool bPhotoLabFileFound = false;
+            bool bPHotoFlexFileFound = false;
             int verNumber = 0;
 
             devType = EDeviceType.DEV_UNKNOWN;
@@ -170,17 +170,17 @@ namespace Update_II
                 return false;
             }
 
-            bRetProgFile = Program.g_curUpdate.GetProgFileVersion(ref verNumber, true, EDeviceType.DEV_PHOTOFLEX);
-            bProgFileExists = Program.g_curUpdate.GetProgFileVersion(ref verNumber, true, EDeviceType.DEV_PHOTOLAB);
+            bPHotoFlexFileFound = Program.g_curUpdate.GetProgFileVersion(ref verNumber, true, EDeviceType.DEV_PHOTOFLEX);
+            bPhotoLabFileFound = Program.g_curUpdate.GetProgFileVersion(ref verNumber, true, EDeviceType.DEV_PHOTOLAB);
             // A package counts as single-family only when exactly one of the two program-file
             // lookups succeeds. If both or neither succeed, the type stays Unknown and the method
             // returns false.
-            if (bRetProgFile == true && bProgFileExists == false)
+            if (bPHotoFlexFileFound == true && bPhotoLabFileFound == false)
             {
                 devType = EDeviceType.DEV_PHOTOFLEX;
                 bRet = true;
             }
-            if (bProgFileExists == true && bRetProgFile == false)
+            if (bPhotoLabFileFound == true && bPHotoFlexFileFound == false)
             {
                 devType = EDeviceType.DEV_PHOTOLAB;
                 bRet = true;
